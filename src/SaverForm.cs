@@ -77,7 +77,7 @@ public sealed class SaverForm : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        if (!_fullScreen && _previewParent != nint.Zero)
+        if (!_fullScreen && _previewParent != IntPtr.Zero)
         {
             SetParent(Handle, _previewParent);
             int style = GetWindowLong(Handle, GWL_STYLE);
