@@ -24,7 +24,7 @@ public sealed class InputMonitor : IDisposable
 
     private void Poll()
     {
-        // Exchange lets only the first change through, even when two polls overlap.
+        // Only the first change fires, even when polls overlap.
         if (LastInputTime() != _startTime && Interlocked.Exchange(ref _triggered, 1) == 0)
             Triggered?.Invoke(this, EventArgs.Empty);
     }

@@ -54,9 +54,9 @@ public static class LocationResolver
     [DataContract]
     private sealed class Place
     {
-        [DataMember(Name = "city")] public string? City;
-        [DataMember(Name = "region_code")] public string? RegionCode;
-        [DataMember(Name = "latitude")] public double? Latitude;
-        [DataMember(Name = "longitude")] public double? Longitude;
+        [DataMember(Name = "city")] public string? City { get; set; }
+        [DataMember(Name = "region_code")] public string? RegionCode { get; set; }
+        [DataMember(Name = "latitude")] public double? Latitude { get; set; }
+        [DataMember(Name = "longitude")] public double? Longitude { get; set; }
     }
 }
