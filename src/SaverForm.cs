@@ -101,6 +101,11 @@ public sealed class SaverForm : Form
     /// <summary>Boots WebView2, blocks all interactivity, and loads the saver page.</summary>
     private async Task InitializeAsync()
     {
+        // Only full-screen windows watch input; the preview must not close the saver when the user
+        // works in the Settings dialog.
+        if (_fullScreen)
+            StartInputWatch();
+
         // Paint something on screen the instant this monitor's window appears
         // (the page itself takes seconds to load) so a screensaver never feels
         // dead. All input is disabled below before the real site loads.
@@ -148,11 +153,6 @@ public sealed class SaverForm : Form
         {
             ShowOffline();
         }
-
-        // Only full-screen windows watch input; the preview must not close the saver when the user
-        // works in the Settings dialog.
-        if (_fullScreen)
-            StartInputWatch();
     }
 
     /// <summary>
