@@ -35,8 +35,8 @@ public sealed class Settings
         s.Zip = (key.GetValue("Zip") as string ?? "").Trim();
         s.Muted = ReadBool(key, "Muted", false);
         s.AllMonitors = ReadBool(key, "AllMonitors", true);
-        s.CachedCity = (key.GetValue("CachedCity") as string ?? "");
-        s.CachedState = (key.GetValue("CachedState") as string ?? "");
+        s.CachedCity = key.GetValue("CachedCity") as string ?? "";
+        s.CachedState = key.GetValue("CachedState") as string ?? "";
         s.CachedLat = ReadDouble(key, "CachedLat");
         s.CachedLon = ReadDouble(key, "CachedLon");
         return s;
@@ -54,8 +54,8 @@ public sealed class Settings
         key.SetValue("CachedState", CachedState ?? "");
         // Coordinates are stored as invariant-culture strings, so a locale using a decimal comma
         // reads back the same number, for example "47.6".
-        key.SetValue("CachedLat", CachedLat.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        key.SetValue("CachedLon", CachedLon.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        key.SetValue("CachedLat", CachedLat.ToString(CultureInfo.InvariantCulture));
+        key.SetValue("CachedLon", CachedLon.ToString(CultureInfo.InvariantCulture));
     }
 
     private static bool ReadBool(RegistryKey key, string name, bool fallback)
@@ -71,7 +71,7 @@ public sealed class Settings
         // A missing, non-string or unparsable value yields 0, which then counts as "no cached
         // location".
         return double.TryParse(key.GetValue(name) as string,
-            System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : 0;
+            NumberStyles.Float,
+            CultureInfo.InvariantCulture, out double v) ? v : 0;
     }
 }
