@@ -8,7 +8,7 @@ namespace RetroWeatherRewind;
 /// </summary>
 public sealed class InputMonitor : IDisposable
 {
-    private System.Threading.Timer? _timer;
+    private Timer? _timer;
     private uint _startTime;
     private int _triggered;
 
@@ -17,7 +17,7 @@ public sealed class InputMonitor : IDisposable
     public void Start()
     {
         _startTime = LastInputTime();
-        _timer = new System.Threading.Timer(_ => Poll(), null, 100, 100);
+        _timer = new Timer(_ => Poll(), null, 100, 100);
     }
 
     public void Dispose() => _timer?.Dispose();
